@@ -196,6 +196,6 @@ namespace SystemsDesktopPets
 
   internal static class TabExtensionIdentity
   {
-    internal const string Origin = "chrome-extension://gbdacblpjacaejkjdbefcbhpdkhkjeic/";
+    internal const string Origin = "chrome-extension://jejbmpeenhnoagjdoldmaeafbnokaemi/";
   }
 }
