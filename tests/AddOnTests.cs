@@ -19,7 +19,7 @@ public class AddOnTests
     var manifest = (IDictionary)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(Folder, "manifest.json")));
     byte[] hash = SHA256.Create().ComputeHash(Convert.FromBase64String((string)manifest["key"]));
     string id = new string(hash.Take(16).SelectMany(b => new[] { (char)('a' + (b >> 4)), (char)('a' + (b & 15)) }).ToArray());
-    Assert.Equal("chrome-extension://" + id + "/", TabExtensionIdentity.Origin);
+    Assert.Equal(TabExtensionIdentity.Origin, "chrome-extension://" + id + "/");
   }
 
   [Fact]
