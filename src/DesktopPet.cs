@@ -18,6 +18,7 @@ namespace SystemsDesktopPets
     private readonly Func<string, int, int, Task<bool>> animate;
     private volatile bool stopped;
     private NamedPipeServerStream server;
+    private readonly object gate = new object();
     internal TabBridge(Func<string, int, int, Task<bool>> play)
     {
       animate = play;
@@ -74,9 +75,9 @@ namespace SystemsDesktopPets
       } catch {
       }
       } catch { } finally { try { server.Dispose(); } catch { } }
-      if (stopped) break;
-      // If a new pipe cannot be created, listening stops for good.
-      try { server = MakePipe(); } catch { break; }
+      // If a new pipe cannot be created, listening stops for good. The lock keeps Dispose from
+      // running between the stopped check and the new pipe, which it would then never close.
+      lock (gate) { if (stopped) break; try { server = MakePipe(); } catch { break; } }
       }
     }
 
@@ -120,8 +121,7 @@ namespace SystemsDesktopPets
 
     public void Dispose()
     {
-      stopped = true;
-      try { server.Dispose(); } catch { }
+      lock (gate) { stopped = true; try { server.Dispose(); } catch { } }
     }
   }
 

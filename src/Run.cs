@@ -101,9 +101,9 @@ internal class Run {
   var grid=new Grid();grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(48)});grid.RowDefinitions.Add(new RowDefinition());p.Window.Content=grid;
   p.Speech=Text("",11);p.Bubble=new Border{Child=p.Speech,Background=Brush("#122533"),BorderBrush=Brush(id=="terminal"?"#60becf":"#cda3e6"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(9),Padding=new Thickness(7,3,7,3),VerticalAlignment=VerticalAlignment.Bottom,Visibility=Visibility.Hidden,IsHitTestVisible=false};grid.Children.Add(p.Bubble);
   p.Art=new Image{Width=127,Height=127,Stretch=Stretch.Uniform,Cursor=Cursors.Hand,RenderTransformOrigin=new Point(.5,.5)};Grid.SetRow(p.Art,1);grid.Children.Add(p.Art);
-  // Grabbing a pet drops its route, its target and any pending arrival action, which also abandons
-  // an in-flight tab or button gesture.
-  p.Art.MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){var pos=e.GetPosition(p.Window);p.Held=true;p.Moved=false;p.GrabX=pos.X;p.GrabY=pos.Y;p.Route.Clear();p.Target=null;p.OnArrival=null;Mouse.Capture(p.Art);e.Handled=true;};
+  // Grabbing a pet drops its route, its target, any pending arrival action and its tab gesture flag,
+  // which also abandons an in-flight tab or button gesture.
+  p.Art.MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){var pos=e.GetPosition(p.Window);p.Held=true;p.Moved=false;p.GrabX=pos.X;p.GrabY=pos.Y;p.Route.Clear();p.Target=null;p.OnArrival=null;p.TabGesture=false;Mouse.Capture(p.Art);e.Handled=true;};
   // Movement under a 5 pixel Manhattan distance from the grab point is ignored, so a small jitter
   // still counts as a pat rather than a drag.
   p.Art.MouseMove+=delegate(object sender,MouseEventArgs e){if(!p.Held)return;var pos=e.GetPosition(p.Window);if(!p.Moved&&Math.Abs(pos.X-p.GrabX)+Math.Abs(pos.Y-p.GrabY)<5)return;p.Moved=true;Place(p,p.Window.Left+pos.X-p.GrabX,p.Window.Top+pos.Y-p.GrabY);Pose(p,"held");};
