@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.IO;
-using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace SystemsDesktopPets
