@@ -22,7 +22,7 @@ namespace SystemsDesktopPets
     {
       animate = play;
       server = MakePipe();
-      Task.Run(new Action(Listen));
+      Task.Run(Listen);
     }
 
     private static NamedPipeServerStream MakePipe()

@@ -89,7 +89,7 @@ internal class Run {
     // Success is decided 650 ms into the press pose and only counts if the pet is still pressing,
     // unheld, visible and on the same bridge.
     var paw=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(650)};paw.Tick+=delegate{paw.Stop();expiry.Stop();pet.TabGesture=false;result.TrySetResult(tabBridge==captured&&!pet.Held&&pet.Pose=="press"&&hide.IsChecked!=true);};paw.Start();};
-  }),new object[0]);return result.Task;}
+  }));return result.Task;}
  void OpenApproved(string exe){ if(exe!="notepad.exe"&&exe!="calc.exe")return; try{Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,exe)){UseShellExecute=true});}catch(Exception ex){status.Text="Could not open the app: "+ex.Message;}}
  Pet BuildPet(string name,string id){
   var p=new Pet{Name=name,Sprite=new Sprite(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"pet-"+id+"-frames.png"))};
