@@ -60,9 +60,9 @@ namespace SystemsDesktopPets
           else {
             // Anchored pattern with at most five digits, so int.Parse sees at most 99999 or -99999
             // and cannot overflow.
-            Match carry = Regex.Match(path, @"^/gesture\?x=(-?\d{1,5})&y=(-?\d{1,5})&kind=(move|close|carry)$");
-            if (carry.Success) {
-              Task<bool> play = animate(carry.Groups[3].Value, int.Parse(carry.Groups[1].Value), int.Parse(carry.Groups[2].Value));
+            Match gesture = Regex.Match(path, @"^/gesture\?x=(-?\d{1,5})&y=(-?\d{1,5})&kind=(move|close|carry)$");
+            if (gesture.Success) {
+              Task<bool> play = animate(gesture.Groups[3].Value, int.Parse(gesture.Groups[1].Value), int.Parse(gesture.Groups[2].Value));
               // The 5500 ms limit on the gesture stays under the 6100 ms the client waits for its
               // answer.
               ok = play.Wait(5500) && play.Result;
