@@ -106,7 +106,7 @@ internal class Run {
   p.Art.MouseMove+=delegate(object sender,MouseEventArgs e){if(!p.Held)return;var pos=e.GetPosition(p.Window);if(!p.Moved&&Math.Abs(pos.X-p.GrabX)+Math.Abs(pos.Y-p.GrabY)<5)return;p.Moved=true;Place(p,p.Window.Left+pos.X-p.GrabX,p.Window.Top+pos.Y-p.GrabY);Pose(p,"held");};
   // After a drag the pet hops 95 units down, kept above the work-area bottom, to look like it is
   // falling.
-  p.Art.MouseLeftButtonUp+=delegate(object sender,MouseButtonEventArgs e){if(!p.Held)return;bool moved=p.Moved;p.Held=false;Mouse.Capture(null);if(moved){Add(p,p.Window.Left,Math.Min(p.Window.Top+95,Area().Bottom-H),"hop");Say(p,id=="terminal"?"Put me down, damn it.":"Whee! A ride!");}else{Pose(p,"sit");Say(p,id=="terminal"?"One damn head pat. Fine.":"That was a lovely pat!");}p.Next=clock.Elapsed.TotalSeconds+4;e.Handled=true;};
+  p.Art.MouseLeftButtonUp+=delegate(object sender,MouseButtonEventArgs e){if(!p.Held)return;p.Held=false;Mouse.Capture(null);if(p.Moved){Add(p,p.Window.Left,Math.Min(p.Window.Top+95,Area().Bottom-H),"hop");Say(p,id=="terminal"?"Put me down, damn it.":"Whee! A ride!");}else{Pose(p,"sit");Say(p,id=="terminal"?"One damn head pat. Fine.":"That was a lovely pat!");}p.Next=clock.Elapsed.TotalSeconds+4;e.Handled=true;};
   p.Art.LostMouseCapture+=delegate{p.Held=false;};Paint(p);return p;
  }
  void Say(Pet p,string line){foreach(var o in pets)if(o!=p)o.Bubble.Visibility=Visibility.Hidden;p.Speech.Text=p.Name+": "+line;p.Bubble.Visibility=Visibility.Visible;p.SpeechEnd=clock.Elapsed.TotalSeconds+4.5;}
